@@ -131,7 +131,7 @@ namespace BriraRex.Example
         {
             var output = new List<string>();
             string[] parts = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length == 0 || parts[0].StartsWith("#")) return output;
+            if (parts.Length == 0) return output;
             string rest = line.Trim().Substring(parts[0].Length).Trim();
             switch (parts[0])
             {

@@ -9,6 +9,7 @@ string line;
 while ((line = Console.ReadLine()) != null)
 {
     if (line.Trim() == "quit") break;
+    if (line.TrimStart().StartsWith("#")) continue;
     Console.WriteLine("> " + line);
     foreach (string output in Host.Run(line)) Console.WriteLine("  " + output);
 }

@@ -43,10 +43,9 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigDefinition definition, object defaultValue, string description) { Definition = definition; DefaultValue = defaultValue; Description = description; }
+        protected ConfigEntryBase(ConfigDefinition definition, object defaultValue) { Definition = definition; DefaultValue = defaultValue; }
         public ConfigDefinition Definition { get; }
         public object DefaultValue { get; }
-        public string Description { get; }
         public abstract object BoxedValue { get; set; }
         public event EventHandler SettingChanged;
         protected void OnSettingChanged() => SettingChanged?.Invoke(this, EventArgs.Empty);
@@ -63,7 +62,7 @@ namespace BepInEx.Configuration
     {
         T _value;
 
-        internal ConfigEntry(ConfigDefinition definition, T defaultValue, string description) : base(definition, defaultValue, description) { _value = defaultValue; }
+        internal ConfigEntry(ConfigDefinition definition, T defaultValue) : base(definition, defaultValue) { _value = defaultValue; }
 
         /// <summary>Raises SettingChanged when the value changes.</summary>
         public T Value
@@ -90,7 +89,7 @@ namespace BepInEx.Configuration
         {
             foreach (var e in _entries)
                 if (e.Definition.Section == section && e.Definition.Key == key) return (ConfigEntry<T>)e;
-            var entry = new ConfigEntry<T>(new ConfigDefinition(section, key), defaultValue, description);
+            var entry = new ConfigEntry<T>(new ConfigDefinition(section, key), defaultValue);
             _entries.Add(entry);
             return entry;
         }
@@ -106,7 +105,6 @@ namespace BepInEx.Logging
 
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
-        public void LogMessage(object data) => Write("Message", data);
         public void LogDebug(object data) => Write("Debug", data);
 
         void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
