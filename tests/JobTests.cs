@@ -83,6 +83,7 @@ namespace BriraRex.Tests
             Assert.Contains("Sold for $2400", Do("hold 1", "key X"));
             Assert.Equal(new[] { 2400 }, Host.Bags());
             Assert.False(Host.Items[0]);
+            Assert.Null(Host.Local.GetComponent<PhysGrabber>().grabbedPhysGrabObject);
             Assert.Contains("You can only sell inside the truck", Do("hold 2", "out", "key X"));
             Assert.Single(Host.Bags());
         }
@@ -200,6 +201,9 @@ namespace BriraRex.Tests
             Assert.Equal("", Plugin.BlacklistSteamIds.Value);
             Assert.Contains("Added to blacklist: 7656119800000077", Do("type \\b\\b\\b\\b\\b\\b\\b\\b\\b\\b\\b\\b\\b\\b\\b\\b\\b7656119800000077", "click Blacklist"));
             Assert.Equal("7656119800000077", Plugin.BlacklistSteamIds.Value);
+            Do("click SteamID64", "key Escape", "type 99");
+            Assert.True(PanelOpen);
+            Assert.Contains("Enter SteamID64", Host.Screen());
         }
 
         [Fact]

@@ -61,6 +61,28 @@ namespace BriraRex.Tests
         }
 
         [Fact]
+        public void ItemsWithoutRoomsCountWithin4mOfASellerInTheTruckAndNamesFallBack()
+        {
+            var near = Host.AddItem("Near", 1, 6, Host.Truck, false);
+            near.GetComponent<RoomVolumeCheck>().CurrentRooms.Clear();
+            near.transform.position = Host.Local.transform.position + new Vector3(3.9f, 0f, 0f);
+            Assert.True(GameRefs.ItemInTruck(near, Host.Local));
+            near.transform.position = Host.Local.transform.position + new Vector3(4.1f, 0f, 0f);
+            Assert.False(GameRefs.ItemInTruck(near, Host.Local));
+            near.transform.position = Host.Local.transform.position;
+            Assert.False(GameRefs.ItemInTruck(near, null));
+            Assert.False(GameRefs.ItemInTruck(Host.Items[3], Host.Local));
+            near.cachedItemName = "A very long cached item name indeed";
+            Assert.Contains("A very long cached item n…", Do("key BackQuote"));
+            near.cachedItemName = null;
+            Assert.Equal("Near", GameRefs.DisplayName(near));
+            near.item.itemName = null;
+            near.gameObject.name = "Near object";
+            Assert.Equal("Near object", GameRefs.DisplayName(near));
+            Assert.Equal(1, GameRefs.GetValue(null));
+        }
+
+        [Fact]
         public void KeysParseAliasesNamesCaseLettersDigitsAndFallBack()
         {
             foreach (string alias in new[] { "~", "`", "·", "BackQuote", " ` " })
