@@ -48,6 +48,7 @@ namespace BriraRex.Example
             foreach (ConfigEntryBase entry in Plugin.Config.Entries) entry.BoxedValue = entry.DefaultValue;
             Engine.LoadScene();
             ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache.Clear();
+            Resources.Assets.Clear();
             Items.Clear();
             SemiFunc.runState = "level";
             SemiFunc.textInputActive = false;

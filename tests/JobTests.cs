@@ -246,8 +246,11 @@ namespace BriraRex.Tests
         public void Job14_OnlineHostPaysARoomBagReleasesAndRemovesTheItem()
         {
             var grabber = Host.Local.GetComponent<PhysGrabber>();
+            var pool = ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache;
+            pool["Bags/Surplus"] = AssetManager.instance.surplusValuableSmall;
+            pool.Remove("Valuables/Valuable Surplus Small");
             Do("host", "hold 1", "key X");
-            Assert.Contains(PhotonServer.Outbox, s => s.Rpc == "Instantiate" && ((object[])s.Content)[0].Equals("Valuables/Valuable Surplus Small"));
+            Assert.Contains(PhotonServer.Outbox, s => s.Rpc == "Instantiate" && ((object[])s.Content)[0].Equals("Bags/Surplus"));
             Assert.Contains(PhotonServer.Outbox, s => s.Rpc == "ReleaseObjectRPC" && s.Target == "All");
             Assert.Equal(new[] { 2400 }, Host.Bags());
             Assert.Null(grabber.grabbedPhysGrabObject);
@@ -257,12 +260,15 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job14_WithoutABagTheRefundGoesToTheRunMoney()
+        public void Job14_UnpooledBagComesFromResourcesElseTheRefundGoesToTheRunMoney()
         {
             ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache.Clear();
             Do("host", "hold 2", "key X");
             Assert.Empty(Host.Bags());
             Assert.Equal(16, SemiFunc.StatGetRunCurrency());
+            Resources.Assets["Valuables/Valuable Surplus Small"] = AssetManager.instance.surplusValuableSmall;
+            Do("hold 3", "key X");
+            Assert.Equal(new[] { 800 }, Host.Bags());
             AssetManager.instance.surplusValuableSmall = null;
             Do("single", "hold 1", "key X");
             Assert.Equal(18, SemiFunc.StatGetRunCurrency());
