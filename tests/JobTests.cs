@@ -86,6 +86,7 @@ namespace BriraRex.Tests
             Assert.Null(Host.Local.GetComponent<PhysGrabber>().grabbedPhysGrabObject);
             Assert.Contains("You can only sell inside the truck", Do("hold 2", "out", "key X"));
             Assert.Single(Host.Bags());
+            Assert.DoesNotContain("You can only sell", Do("wait 3"));
         }
 
         [Fact]
