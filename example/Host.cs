@@ -54,7 +54,7 @@ namespace BriraRex.Example
             SemiFunc.textInputActive = false;
             Application.systemLanguage = SystemLanguage.English;
 
-            var managers = new GameObject("Managers", typeof(GameDirector), typeof(GameManager), typeof(StatsManager), typeof(PunManager),
+            _ = new GameObject("Managers", typeof(GameDirector), typeof(GameManager), typeof(StatsManager), typeof(PunManager),
                 typeof(AssetManager), typeof(CursorManager), typeof(InputManager), typeof(MenuManager), typeof(LocalizationManager), typeof(Platforms.PlatformManager));
             Platforms.PlatformManager.instance.userId = LocalSteamId;
             StatsManager.instance.runStats["currency"] = 10;
