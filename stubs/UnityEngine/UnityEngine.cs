@@ -174,11 +174,17 @@ namespace UnityEngine
                 if (child.gameObject.activeSelf) child.gameObject.Broadcast(message);
         }
 
+        /// <summary>A new copy wakes up: Awake on the whole tree, then OnEnable on its active part.</summary>
         internal void Activate()
         {
-            foreach (var c in Components.ToArray()) if (c is Behaviour b) b.Send("Awake");
+            Wake();
             if (activeInHierarchy) Broadcast("OnEnable");
-            foreach (var child in transform.Children.ToArray()) child.gameObject.Activate();
+        }
+
+        void Wake()
+        {
+            foreach (var c in Components.ToArray()) if (c is Behaviour b) b.Send("Awake");
+            foreach (var child in transform.Children.ToArray()) child.gameObject.Wake();
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
