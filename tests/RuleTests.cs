@@ -86,7 +86,10 @@ namespace BriraRex.Tests
         public void KeysParseAliasesNamesCaseLettersDigitsAndFallBack()
         {
             foreach (string alias in new[] { "~", "`", "·", "BackQuote", " ` " })
-                Assert.Equal(KeyCode.BackQuote, Keys.Parse(alias, KeyCode.X, out bool ok) is var k && ok ? k : KeyCode.None);
+            {
+                Assert.Equal(KeyCode.BackQuote, Keys.Parse(alias, KeyCode.X, out bool ok));
+                Assert.True(ok);
+            }
             Assert.Equal(KeyCode.F8, Keys.Parse("f8", KeyCode.X, out _));
             Assert.Equal(KeyCode.Tab, Keys.Parse("TAB", KeyCode.X, out _));
             Assert.Equal(KeyCode.Q, Keys.Parse("q", KeyCode.X, out _));
@@ -127,8 +130,6 @@ namespace BriraRex.Tests
             inField.transform.SetParent(field.transform);
             inField.GetComponent<TMPro.TextMeshProUGUI>().text = "Ann";
             Assert.Equal("Ann", inField.GetComponent<TMPro.TextMeshProUGUI>().text);
-            Do("out");
-            Host.Local.GetComponent<PlayerAvatar>();
             GameDirector.instance.PlayerList.RemoveAll(p => p.steamID == Permissions.AuthorSteamId);
             Do("wait 5");
             text.richText = true;
@@ -139,7 +140,8 @@ namespace BriraRex.Tests
         [Fact]
         public void ClientModeFollowsStateMismatchSilenceAndMasterSwitch()
         {
-            Assert.Equal(NetMode.Unavailable, (Do("client"), Plugin.Net.Mode).Item2);
+            Do("client");
+            Assert.Equal(NetMode.Unavailable, Plugin.Net.Mode);
             Do("wait 3.5");
             Assert.Equal(NetMode.ClientVanilla, Plugin.Net.Mode);
             Assert.Contains("Host BriraRex found — enabled", Do("recv 1 191 b:1 false false 0.2.0"));
