@@ -154,7 +154,6 @@ namespace UnityEngine
                 if (type != typeof(RectTransform) && type != typeof(Transform)) AddComponent(type);
         }
 
-        public GameObject gameObject => this;
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && !Destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
