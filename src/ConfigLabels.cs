@@ -105,7 +105,8 @@ namespace BriraRex
         /// </summary>
         static void Translate(ref string __0, object __instance)
         {
-            if (string.IsNullOrEmpty(__0))
+            // Empty text goes on to the lookups, which miss, so it untracks the carrier too.
+            if (__0 is null)
                 return;
             string text = __0;
             string english;
@@ -115,7 +116,11 @@ namespace BriraRex
             else if (CnToEn.TryGetValue(text, out english))
                 chinese = text;
             else
+            {
+                // Other text replaces any tracked label, so RefreshAll must not restore it.
+                Tracked.RemoveAll(t => ReferenceEquals(t.Target.Target, __instance));
                 return;
+            }
             // Tracked before the rewrite, so the stored form is always the English one, whichever
             // language came in.
             Track(__instance, english);

@@ -271,10 +271,10 @@ internal class SellNet : MonoBehaviourPunCallbacks, IOnEventCallback
     {
         if (string.IsNullOrEmpty(steamId) || Permissions.IsAuthorSteam(steamId)) return;
         // This flips the effective permission from CanSell, not whitelist membership, and pushes
-        // that intended value.
+        // CanSell recomputed after the change (a blacklisted player stays denied).
         bool want = !Permissions.CanSell(steamId);
         Permissions.SetWhitelisted(steamId, want);
-        NotifyAuth(steamId, want);
+        NotifyAuth(steamId, Permissions.CanSell(steamId));
     }
 
     internal void ToggleBlacklist(string steamId)

@@ -1212,8 +1212,9 @@ namespace BriraRex
             _summary = CreateText(_panelRoot.transform, 15, TextAnchor.UpperLeft,
                 new Vector2(28f, -440f), new Vector2(600f, 22f), TextMuted);
 
+            // Bottom-based once re-anchored below: 42 = 600 - 534 - 24, level with Prev/Next.
             _pageLabel = CreateText(_panelRoot.transform, 15, TextAnchor.MiddleCenter,
-                new Vector2(0f, -534f), new Vector2(920f, 24f), TextMuted);
+                new Vector2(0f, 42f), new Vector2(920f, 24f), TextMuted);
             var pageRt = (RectTransform)_pageLabel.transform;
             pageRt.anchorMin = new Vector2(0.5f, 0f);
             pageRt.anchorMax = new Vector2(0.5f, 0f);
@@ -1288,9 +1289,9 @@ namespace BriraRex
             var go = new GameObject("Text", typeof(RectTransform), typeof(Text));
             go.transform.SetParent(parent, false);
             var rt = (RectTransform)go.transform;
-            rt.anchorMin = new Vector2(1f, 0.5f);
-            rt.anchorMax = new Vector2(1f, 0.5f);
-            rt.pivot = new Vector2(1f, 0.5f);
+            rt.anchorMin = new Vector2(1f, 1f);
+            rt.anchorMax = new Vector2(1f, 1f);
+            rt.pivot = new Vector2(1f, 1f);
             rt.anchoredPosition = new Vector2(position.x, position.y);
             rt.sizeDelta = sizeDelta;
             var text = go.GetComponent<Text>();

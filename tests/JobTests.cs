@@ -122,6 +122,14 @@ namespace BriraRex.Tests
             Assert.Equal(new[] { "Sell $5600", "Sell $2400", "Sell $1600", "Sell $1600", "Sell $1600", "Sell $1600", "Sell $1600" }, sells);
             Assert.DoesNotContain("Tracker", screen);
             Assert.DoesNotContain("Orb", screen);
+            // The panel spans y 240-840; the version and refund status sit in its 72 px header.
+            foreach (string label in new[] { "v0.2.0", "Refund 80%", "1 / 2" })
+            {
+                var c = new Vector3[4];
+                ((RectTransform)UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(FindObjectsSortMode.None).First(t => t.text.StartsWith(label)).transform).GetWorldCorners(c);
+                Assert.InRange(c[0].y, label == "1 / 2" ? 240f : 760f, c[1].y);
+                Assert.InRange(c[1].y, c[0].y, 840f);
+            }
             screen = Do("click Next");
             Assert.Contains("2 / 2", screen);
             Assert.Contains("Sell $800", screen);
