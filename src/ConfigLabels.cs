@@ -117,8 +117,11 @@ namespace BriraRex
                 chinese = text;
             else
             {
-                // Other text replaces any tracked label, so RefreshAll must not restore it.
-                Tracked.RemoveAll(t => ReferenceEquals(t.Target.Target, __instance));
+                // Other text replaces any tracked label, so RefreshAll must not restore it. Runs
+                // backwards, as RefreshAll does, and allocates nothing on this hot setter path.
+                for (int i = Tracked.Count - 1; i >= 0; i--)
+                    if (ReferenceEquals(Tracked[i].Target.Target, __instance))
+                        Tracked.RemoveAt(i);
                 return;
             }
             // Tracked before the rewrite, so the stored form is always the English one, whichever
