@@ -401,9 +401,11 @@ namespace BriraRex
             if (string.IsNullOrEmpty(entry.SteamId)) { Toast(Loc.T("无法读取该玩家的 SteamID", "Cannot read that player's SteamID")); return; }
             Plugin.Net.ToggleWhitelist(entry.SteamId);
             // entry.Authorized holds the state before the toggle, so the toast names the new
-            // state: an authorized player is reported as revoked.
+            // state: an authorized player is reported as revoked. A blacklisted player is only
+            // added to the whitelist and stays denied.
             Toast(entry.Authorized
                 ? Loc.T("已收回 " + entry.Name + " 的出售权限", "Revoked permission from " + entry.Name)
+                : Permissions.IsBlacklisted(entry.SteamId) ? Loc.T("已加入白名单：" + entry.Name, "Added to whitelist: " + entry.Name)
                 : Loc.T("已授权 " + entry.Name + " 出售（即时生效）", "Authorized " + entry.Name + " (instant)"));
             Refresh();
         }

@@ -195,7 +195,8 @@ namespace BriraRex.Tests
             Assert.Contains("Ann  Blocked", Do("click Ban"));
             Assert.Equal(new object[] { false }, Sent(194, 2));
             Assert.DoesNotContain(Ann, Plugin.WhitelistSteamIds.Value);
-            Assert.Contains("Ann  Allowed", Do("click Unban", "click Allow"));
+            Assert.Contains("Added to whitelist: Ann", Do("click Allow"));
+            Assert.Contains("Ann  Allowed", Do("click Unban"));
         }
 
         [Fact]
