@@ -37,7 +37,7 @@ namespace BriraRex
                 char c = up[0];
                 if (c >= 'A' && c <= 'Z') { ok = true; return (KeyCode)System.Enum.Parse(typeof(KeyCode), up); }
                 // A single digit maps to the top-row Alpha keys, for example "7" to Alpha7.
-                if (c >= '0' && c <= '9') { ok = true; return (KeyCode)(KeyCode.Alpha0 + (c - '0')); }
+                if (c >= '0' && c <= '9') { ok = true; return KeyCode.Alpha0 + (c - '0'); }
             }
             return fallback;
         }
