@@ -17,7 +17,7 @@ namespace BriraRex
         /// Used both to write the opening tag and to detect text that is already decorated, so a
         /// string set back through a patched setter is not wrapped twice.
         /// </summary>
-        const string GoldOpen = "<color=#FFD700>";
+        const string GoldOpen = "<color=" + Gold + ">";
 
         /// <summary>
         /// Null when no connected player matches the author's steam id; every decoration check
