@@ -714,7 +714,6 @@ namespace BriraRex
                 var attr = _items[start + i];
                 string name = Fit(GameRefs.DisplayName(attr), 26);
                 string price = "$" + SellService.RefundDollars(GameRefs.GetValue(attr));
-                var captured = attr;
 
                 // 每行做成一张卡：名称左、价格与操作右
                 bool blocked = Permissions.IsItemBlacklisted(attr.item);
@@ -739,7 +738,7 @@ namespace BriraRex
                     new Vector2(150f, 32f), new Vector2(548f, -6f),
                     rowEnabled ? Accent : BgCardHover,
                     rowEnabled ? BgDeep : TextMuted,
-                    () => RequestSell(captured));
+                    () => RequestSell(attr));
                 sellButton.Enabled = rowEnabled;
                 sellButton.Label.fontSize = 17;
 
@@ -750,7 +749,7 @@ namespace BriraRex
                         new Vector2(80f, 32f), new Vector2(710f, -6f),
                         blocked ? Warning : BgCardHover,
                         blocked ? BgDeep : TextSecondary,
-                        () => { Permissions.SetItemBlacklisted(captured.item, !Permissions.IsItemBlacklisted(captured.item)); Refresh(); });
+                        () => { Permissions.SetItemBlacklisted(attr.item, !Permissions.IsItemBlacklisted(attr.item)); Refresh(); });
                     toggle.Label.fontSize = 16;
                 }
             }
@@ -787,7 +786,6 @@ namespace BriraRex
             for (int i = 0; i < shown; i++)
             {
                 var entry = _players[start + i];
-                var captured = entry;
                 bool blocked = Permissions.IsBlacklisted(entry.SteamId); // 黑名单控制是否可以卖
                 bool allowed = entry.Authorized && !blocked;
                 bool author = Permissions.IsAuthorSteam(entry.SteamId);
@@ -822,12 +820,12 @@ namespace BriraRex
                 {
                     var allowButton = AddButton(row.Go.transform, allowed ? Loc.T("收回", "Revoke") : Loc.T("允许", "Allow"), new Vector2(88f, 32f),
                         new Vector2(560f, -6f), allowed ? DangerDim : AccentDim, TextPrimary,
-                        () => ToggleWhitelist(captured));
+                        () => ToggleWhitelist(entry));
                     allowButton.Label.fontSize = 16;
 
                     var blockButton = AddButton(row.Go.transform, blocked ? Loc.T("解黑", "Unban") : Loc.T("拉黑", "Ban"), new Vector2(88f, 32f),
                         new Vector2(656f, -6f), blocked ? Danger : DangerDim, TextPrimary,
-                        () => ToggleBlacklist(captured));
+                        () => ToggleBlacklist(entry));
                     blockButton.Label.fontSize = 16;
                 }
             }
@@ -1248,9 +1246,8 @@ namespace BriraRex
             closeLabel.fontStyle = FontStyle.Normal;
             // Built directly rather than through AddButton, so it is never in _buttons.
             // ClearButtons therefore never destroys it, and HandleButtons checks it separately.
-            var close = new UiButton { Go = closeGo, Bg = closeImg, Label = closeLabel, Base = Color.clear,
-                                       OnClick = TogglePanel };
-            _close = close;
+            _close = new UiButton { Go = closeGo, Bg = closeImg, Label = closeLabel, Base = Color.clear,
+                                    OnClick = TogglePanel };
 
             _notice = CreateText(_panelRoot.transform, 16, TextAnchor.UpperLeft,
                 new Vector2(28f, -564f), new Vector2(860f, 24f), Warning);
@@ -1294,7 +1291,7 @@ namespace BriraRex
             rt.anchorMin = new Vector2(1f, 1f);
             rt.anchorMax = new Vector2(1f, 1f);
             rt.pivot = new Vector2(1f, 1f);
-            rt.anchoredPosition = new Vector2(position.x, position.y);
+            rt.anchoredPosition = position;
             rt.sizeDelta = sizeDelta;
             var text = go.GetComponent<Text>();
             text.font = UiFont.Get();
