@@ -666,7 +666,7 @@ namespace BriraRex
             if (_tab == 1 && Plugin.Net.IsLocalHostLike) BuildPermissionInput();
 
             BuildPager(pages, total);
-            BuildFeedback(total);
+            BuildSellAll(total);
         }
 
         private void BuildTabs()
@@ -879,7 +879,7 @@ namespace BriraRex
         }
 
         // 全部回收：客机为逐件顺序 RPC，房主本地即时结算
-        private void BuildFeedback(int count)
+        private void BuildSellAll(int count)
         {
             if (_tab == 1) return;
             if (!CanLocalSell()) return;
