@@ -19,7 +19,7 @@ namespace BriraRex
         /// </summary>
         static readonly Dictionary<string, string> CnToEn = new Dictionary<string, string>(StringComparer.Ordinal);
 
-        // Text carriers we have translated, with their English form, weakly held.
+        // The text property of each carrier type, cached by SetText.
         static readonly Dictionary<Type, PropertyInfo> TextSetters = new Dictionary<Type, PropertyInfo>();
         /// <summary>
         /// Kept oldest first; when the table is full, eviction drops index 0.
