@@ -43,10 +43,10 @@ namespace BriraRex.Tests
         }
     }
 
-    public class JobTests : LevelTest
+    public class FeatureTests : LevelTest
     {
         [Fact]
-        public void Job01_LoadBindsConfigInstallsPatchesAndStartsNetAndPanel()
+        public void LoadBindsConfigInstallsPatchesAndStartsNetAndPanel()
         {
             Assert.Same(Host.Plugin, Plugin.Instance);
             Assert.Equal(new[] { "General.Language", "General.Debug", "Sell.RefundPercent", "Sell.AllowLobbySell", "Input.PanelKey", "Input.SellKey",
@@ -61,7 +61,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job02_StatusHudShowsModeAndPanelKeyOnlyInTheTruck()
+        public void StatusHudShowsModeAndPanelKeyOnlyInTheTruck()
         {
             Assert.Equal("BriraRex  HOST · SINGLEPLAYER  [` / ~] panel", Host.Screen()[0]);
             Assert.DoesNotContain(Do("config ShowStatusHud false").Split('\n'), t => t.StartsWith("BriraRex"));
@@ -69,7 +69,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job03_HeldItemHintShowsRefundOrReason()
+        public void HeldItemHintShowsRefundOrReason()
         {
             Assert.Contains("Press X to sell · $2400  ($3000 × 80%, rounded down to 100)", Do("hold 1"));
             Assert.Contains("Holding an item · cannot sell: The item must be inside the truck", Do("hold 4"));
@@ -77,7 +77,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job04_SellKeySellsTheHeldItem()
+        public void SellKeySellsTheHeldItem()
         {
             Assert.Contains("You are not holding an item", Do("key X"));
             Assert.Contains("Sold for $2400", Do("hold 1", "key X"));
@@ -90,7 +90,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job05_PanelOpensInTheTruckAndClosesEveryWay()
+        public void PanelOpensInTheTruckAndClosesEveryWay()
         {
             Assert.Contains("The recycle panel only opens inside the truck", Do("out", "key BackQuote"));
             Assert.False(PanelOpen);
@@ -112,7 +112,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job06_ItemsTabListsSortedRefundsWithTotalPagesAndSellPerRow()
+        public void ItemsTabListsSortedRefundsWithTotalPagesAndSellPerRow()
         {
             for (int i = 0; i < 6; i++) Host.AddItem("Extra" + i, 2, 10 + i, Host.Truck, false);
             string screen = Do("key BackQuote");
@@ -139,7 +139,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job06_UnauthorizedClientSeesTheItemsReadOnly()
+        public void UnauthorizedClientSeesTheItemsReadOnly()
         {
             string screen = Do("client", "recv 1 191 b:1 false false 0.2.0", "key BackQuote", "click Sell $2400");
             Assert.Contains("Read-only · Not authorized. Ask the host for permission.", screen);
@@ -148,7 +148,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job07_SellAllSellsEveryListedItem()
+        public void SellAllSellsEveryListedItem()
         {
             Assert.Contains("Submitted: 3 item(s)", Do("key BackQuote", "click Sell All"));
             Assert.Equal(new[] { 800, 2400, 5600 }, Host.Bags().OrderBy(v => v));
@@ -157,7 +157,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job08_HostBlocksAnItemAndOnlyHostOrAuthorMaySellIt()
+        public void HostBlocksAnItemAndOnlyHostOrAuthorMaySellIt()
         {
             var drone = Host.Items[1];
             try
@@ -178,7 +178,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job09_PlayersTabListsRoomAndOfflineEntriesWithAllowAndBan()
+        public void PlayersTabListsRoomAndOfflineEntriesWithAllowAndBan()
         {
             Do("host", $"join 2 Ann {Ann} in", $"join 3 Telv {Permissions.AuthorSteamId} out", "recv 2 190 b:1 0.2.0",
                 "config BlacklistSteamIds 76561198000000009", "config WhitelistSteamIds 76561198000000008,76561198000000009", "key BackQuote");
@@ -200,7 +200,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job10_ManualSteamIdIsTypedAndCommittedToEitherList()
+        public void ManualSteamIdIsTypedAndCommittedToEitherList()
         {
             Do("key BackQuote", "click Players", "click SteamID64");
             Assert.Contains("12345678901234567|", Do("type 123456789012345678901"));
@@ -217,7 +217,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job11_PermissionsAreKeptInAndReadFromTheConfig()
+        public void PermissionsAreKeptInAndReadFromTheConfig()
         {
             Do("config WhitelistSteamIds 111111, 222222 ,111111");
             Assert.Equal(new[] { "111111", "222222" }, Permissions.WhitelistIds());
@@ -232,7 +232,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job12_RefundIsValueTimesPercentDownToHundredsAtLeastOneHundred()
+        public void RefundIsValueTimesPercentDownToHundredsAtLeastOneHundred()
         {
             Assert.Equal(2400, SellService.RefundDollars(3));
             Assert.Equal(100, SellService.RefundDollars(0));
@@ -245,7 +245,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job13_LobbySalesNeedTheSetting()
+        public void LobbySalesNeedTheSetting()
         {
             Assert.Contains("cannot sell: Only in normal levels (not shop/lobby/tutorial)", Do("run lobby", "hold 1"));
             Assert.Contains("Press X to sell · $2400", Do("config AllowLobbySell true", "wait 0.3"));
@@ -253,7 +253,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job14_OnlineHostPaysARoomBagReleasesAndRemovesTheItem()
+        public void OnlineHostPaysARoomBagReleasesAndRemovesTheItem()
         {
             var grabber = Host.Local.GetComponent<PhysGrabber>();
             var pool = ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache;
@@ -270,7 +270,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job14_UnpooledBagComesFromResourcesElseTheRefundGoesToTheRunMoney()
+        public void UnpooledBagComesFromResourcesElseTheRefundGoesToTheRunMoney()
         {
             ((DefaultPool)PhotonNetwork.PrefabPool).ResourceCache.Clear();
             Do("host", "hold 2", "key X");
@@ -285,7 +285,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job15_HostAnswersHelloAndSellAndPushesAuth()
+        public void HostAnswersHelloAndSellAndPushesAuth()
         {
             Do("host", $"join 2 Ann {Ann} in", "recv 2 190 b:1 0.2.0");
             Assert.Equal(new object[] { (byte)1, false, false, "0.2.0" }, Sent(191, 2));
@@ -303,7 +303,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job16_ClientSaysHelloSellsThroughTheHostAndFollowsAuth()
+        public void ClientSaysHelloSellsThroughTheHostAndFollowsAuth()
         {
             Do("client", "wait 2.1");
             Assert.Equal(2, PhotonServer.Outbox.Count(s => s.Code == 190 && s.Actor == 1));
@@ -323,7 +323,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job17_LanguageFollowsSettingThenGameLocaleThenSystem()
+        public void LanguageFollowsSettingThenGameLocaleThenSystem()
         {
             Assert.Contains("主机模式 · 单人", Do("config Language Chinese"));
             Assert.Contains("HOST · SINGLEPLAYER", Do("config Language Auto"));
@@ -336,7 +336,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job18_ConfigLabelsAreTranslatedAndResetOnLanguageChange()
+        public void ConfigLabelsAreTranslatedAndResetOnLanguageChange()
         {
             Assert.Contains("label: Refund Percent", Host.Run("label Refund Percent"));
             Assert.Contains("label: 回收比例", Host.Run("config Language Chinese"));
@@ -351,7 +351,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job19_AuthorNameIsGoldInRichTextDuringALevel()
+        public void AuthorNameIsGoldInRichTextDuringALevel()
         {
             var text = new GameObject("Chat", typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
             Do($"join 3 Telv {Permissions.AuthorSteamId} in", "wait 5");
@@ -365,7 +365,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job20_KeysRebindAtOnceAndBadValuesFallBack()
+        public void KeysRebindAtOnceAndBadValuesFallBack()
         {
             Do("config PanelKey F8", "key BackQuote");
             Assert.False(PanelOpen);
@@ -382,7 +382,7 @@ namespace BriraRex.Tests
         }
 
         [Fact]
-        public void Job21_DebugLinesOnlyWhenEnabled()
+        public void DebugLinesOnlyWhenEnabled()
         {
             Assert.DoesNotContain("进入房间", Log(() => Do("host")));
             Assert.Contains("进入房间", Log(() => Do("config Debug true", "single", "host")));
